@@ -1,0 +1,6 @@
+namespace jp.co.belnoria.impl.ios.app
+{
+	public interface IAppInfo
+	{
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace jp.co.belnoria.ws
+{
+    public interface IStartPage
+    {
+        Uri StartPage(int port);
+    }
+
+    public interface IExportAction
+    {
+        string FileName { get; }
+    }
+}
