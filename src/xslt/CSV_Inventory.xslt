@@ -1,0 +1,21 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- A device's line of the inventory CSV: the values that identify it. -->
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
+  <xsl:include href="common.xslt"/>
+  <xsl:output method="text" encoding="utf-8"/>
+
+  <xsl:template name="kind">デバイス</xsl:template>
+
+  <xsl:template match="/Root">
+    <xsl:call-template name="kind"/>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="DeviceName"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="Tag"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="AppleID"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="PhoneNumber"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="IMEI"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="SerialNumber"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="ProductVersion"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="UniqueDeviceID"/></xsl:call-template>
+    <xsl:call-template name="cells"><xsl:with-param name="nodes" select="Date"/></xsl:call-template>
+  </xsl:template>
+</xsl:stylesheet>
