@@ -31,7 +31,7 @@ namespace devTANC.Tests
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path(file)));
                 File.Copy(System.IO.Path.Combine(Bin, file.Replace('\\', '/')), Path(file));
             }
-            Directory.CreateDirectory(Path("data"));
+            Directory.CreateDirectory(Path(@"data\tmp"));
             if (master != null)
                 File.Copy(TestData(master), Path(@"conf\master.xml"));
             Start();
@@ -124,14 +124,15 @@ namespace devTANC.Tests
             return int.Parse(Regex.Match(Get("html/home"), @"取得済みデバイス: (\d+) 台").Groups[1].Value);
         }
 
-        // writes the device file into the data folder, as the collector does, and waits until it is listed
+        // writes the device file into the data folder as the collector does, and waits until it is listed
         public void AddDevice(string file, Func<string, string> change = null)
         {
             string text = File.ReadAllText(TestData(file));
             text = change == null ? text : change(text);
             string uuid = Regex.Match(text, "<UniqueDeviceID>(.*)</UniqueDeviceID>").Groups[1].Value;
             int count = DeviceCount();
-            File.WriteAllText(Path(@"data\" + uuid + ".xml"), text);
+            File.WriteAllText(Path(@"data\tmp\" + uuid + ".xml"), text);
+            File.Move(Path(@"data\tmp\" + uuid + ".xml"), Path(@"data\" + uuid + ".xml"));
             WaitFor(() => DeviceCount() == count + 1);
         }
 

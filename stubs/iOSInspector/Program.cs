@@ -22,8 +22,9 @@ namespace jp.co.belnoria.stubs
         {
             string source = Path.GetFullPath(ConfigurationManager.AppSettings["DeviceFolder"]);
             string data = Path.GetFullPath("data");
+            string tmp = Path.Combine(data, "tmp");
             Directory.CreateDirectory(source);
-            Directory.CreateDirectory(data);
+            Directory.CreateDirectory(tmp);
             new Thread(() => { if (Console.In.Read() >= 0) stop = true; }) { IsBackground = true }.Start();
 
             var written = new Dictionary<string, DateTime>();
@@ -41,7 +42,9 @@ namespace jp.co.belnoria.stubs
                         string id = (string)doc.Root.Element("UniqueDeviceID") ?? Path.GetFileNameWithoutExtension(file);
                         doc.Root.SetElementValue("UniqueDeviceID", id);
                         doc.Root.SetElementValue("Date", DateTime.Now.ToString("s"));
-                        doc.Save(Path.Combine(data, id + ".xml"));
+                        doc.Save(Path.Combine(tmp, id + ".xml"));
+                        File.Delete(Path.Combine(data, id + ".xml"));
+                        File.Move(Path.Combine(tmp, id + ".xml"), Path.Combine(data, id + ".xml"));
                         written[file] = time;
                     }
                     catch (Exception e)

@@ -56,12 +56,12 @@ namespace jp.co.belnoria.impl.ios.device
             File.Delete(DevicePath(uuid));
         }
 
-        // what the collector kept of the device beside its file
+        // the file that the collector writes before it moves it in whole
         public static void DeleteTmp(string uuid)
         {
-            string tmp = Path.Combine(DeviceDataFolder, "tmp", uuid);
-            if (Directory.Exists(tmp))
-                Directory.Delete(tmp, true);
+            string tmp = Path.Combine(DeviceDataFolder, "tmp", uuid + ".xml");
+            if (File.Exists(tmp))
+                File.Delete(tmp);
         }
     }
 }
