@@ -6,9 +6,4 @@ namespace jp.co.belnoria.ws
     {
         Uri StartPage(int port);
     }
-
-    public interface IExportAction
-    {
-        string FileName { get; }
-    }
 }
