@@ -30,7 +30,10 @@ namespace devTANC.Tests
                 Assert.Contains("alert('マスター設定デバイスが登録されていません", program.Get("html/devicelist"));
                 program.AddDevice("device1.xml");
                 program.AddDevice("device2.xml");
-                Assert.Contains("name=\"WiFi/Network_2/Security_sibling\"", program.Get("html/masteredit?SelectedDevice=0a1b2c3d0001&ExistMaster=false"));
+                string form = program.Get("html/masteredit?SelectedDevice=0a1b2c3d0001&ExistMaster=false");
+                Assert.Contains("name=\"WiFi/Network_2/Security_sibling\"", form);
+                Assert.Contains("name=\"Language_create\"", form);
+                Assert.Single(Regex.Matches(form, "name=\"TimeZone_full\""));
 
                 program.Post("SaveMaster", "SelectedDevice=0a1b2c3d0001&ExistMaster=false"
                     + "&TimeZone_full=FullMatch&ProductVersion_part=true&ProductVersion_match=FrontMatch&ProductVersion_text=17."

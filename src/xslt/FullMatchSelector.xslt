@@ -10,16 +10,19 @@
     <xsl:apply-templates select="*[name() != 'MasterInfo']"/>
     <!-- the settings of conf/default.xml that the source lacks, to be created -->
     <xsl:variable name="source" select="."/>
-    <xsl:for-each select="document('../conf/default.xml')/Root/*[not($source/*[name() = name(current())])]">
-      <tr>
-        <td><xsl:value-of select="name()"/></td>
-        <td><xsl:value-of select="concat('(', ., ')')"/></td>
-        <td><input type="checkbox" name="{name()}_full" value="FullMatch"/></td>
-        <td/>
-        <td/>
-        <td><input type="checkbox" name="{name()}_create" value="true"/></td>
-        <td/>
-      </tr>
+    <xsl:for-each select="document('../conf/default.xml')/Root/*">
+      <xsl:variable name="n" select="name()"/>
+      <xsl:if test="not($source/*[name() = $n])">
+        <tr>
+          <td><xsl:value-of select="name()"/></td>
+          <td><xsl:value-of select="concat('(', ., ')')"/></td>
+          <td><input type="checkbox" name="{name()}_full" value="FullMatch"/></td>
+          <td/>
+          <td/>
+          <td><input type="checkbox" name="{name()}_create" value="true"/></td>
+          <td/>
+        </tr>
+      </xsl:if>
     </xsl:for-each>
   </xsl:template>
 
