@@ -17,10 +17,18 @@ namespace devTANC.Tests
 
             public Program()
             {
-                foreach (string device in new[] { "device1.xml", "device2.xml", "device3.xml" })
-                    Running.AddDevice(device);
-                Running.AddDevice("device2.xml", d => d.Replace("0a1b2c3d0002", "0a1b2c3d0004"));
-                Running.Post("CheckAllDevs", "enablelist=false");
+                try
+                {
+                    foreach (string device in new[] { "device1.xml", "device2.xml", "device3.xml" })
+                        Running.AddDevice(device);
+                    Running.AddDevice("device2.xml", d => d.Replace("0a1b2c3d0002", "0a1b2c3d0004"));
+                    Running.Post("CheckAllDevs", "enablelist=false");
+                }
+                catch
+                {
+                    Running.Dispose();
+                    throw;
+                }
             }
 
             public void Dispose()
