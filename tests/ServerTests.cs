@@ -55,6 +55,8 @@ namespace devTANC.Tests
                 Assert.Equal(HttpStatusCode.NotFound, status);
                 Request(port, "html/nosuchpage", out status);
                 Assert.Equal(HttpStatusCode.NotFound, status);
+                Request(port, "html/" + Uri.EscapeDataString(System.IO.Path.GetFullPath(@"xslt/Diff.xsl")), out status);
+                Assert.Equal(HttpStatusCode.NotFound, status);
             }
             finally
             {
@@ -97,6 +99,11 @@ namespace devTANC.Tests
             Assert.Null(PluginManager<HttpAction>.GetInstance(null));
             Assert.IsType<DeleteAllAction>(PluginManager<HttpAction>.GetInstance("DeleteAll"));
             Assert.Null(PluginManager<HttpAction>.GetInstance("NoSuchAction"));
+            Assert.IsType<NamedPlugin>(PluginManager<IPlugin>.GetInstance("Named"));
         }
+
+        public interface IPlugin { }
+        [Module] public class UnnamedPlugin : IPlugin { }
+        [Module(Name = "Named")] public class NamedPlugin : IPlugin { }
     }
 }

@@ -73,7 +73,9 @@ namespace jp.co.belnoria.ws
                 string kind = path.Length > 2 ? path[2] : "";
                 string name = path.Length > 3 ? path[3] : "";
                 var request = new RequestParser(context.Request);
-                if (kind == "html" && Path.GetExtension(name) == "")
+                if (kind == "html" && !Path.GetFullPath(Path.Combine("htdocs", name.Replace('\\', '/'))).StartsWith(Path.GetFullPath("htdocs") + Path.DirectorySeparatorChar))
+                    response.StatusCode = 404;
+                else if (kind == "html" && Path.GetExtension(name) == "")
                     SendPage(Path.Combine("htdocs", name + ".html"), request, response);
                 else if (kind == "html")
                     SendFile(Path.Combine("htdocs", name), null, response);

@@ -26,7 +26,7 @@ namespace jp.co.belnoria.ws
                     foreach (Type t in types.Where(n => !n.IsAbstract && typeof(T).IsAssignableFrom(n)))
                     {
                         var module = (ModuleAttribute)Attribute.GetCustomAttribute(t, typeof(ModuleAttribute));
-                        if (module != null)
+                        if (module != null && module.Name != null)
                             plugins[module.Name] = t;
                     }
                 }

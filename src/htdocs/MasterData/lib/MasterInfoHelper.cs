@@ -40,7 +40,7 @@ namespace jp.co.belnoria.impl.ios.view.tag
                     !master.Exists ? "false" : "true",
                     !master.Exists && count == 0 ? "button" : "submit",
                     !master.Exists && count == 0 ? @"onclick=""window.alert('デバイス情報が1台も取得されていません。\r\n1台以上のデバイス情報を取得してから行って下さい。');""" : "",
-                    !master.Exists ? "" : master.ProjectName );
+                    !master.Exists ? "" : System.Web.HttpUtility.HtmlEncode(master.ProjectName) );
             
 
             return builder.ToString();

@@ -20,7 +20,7 @@ namespace jp.co.belnoria.impl.ios.view.tag {
 			RequestParser request = obj as RequestParser;
 
 			string sDevice = request.GetParameter("SelectedDevice");
-			string ret = string.Format("SelectedDevice={0}", sDevice);
+			string ret = string.Format("SelectedDevice={0}", System.Uri.EscapeDataString(sDevice ?? ""));
 
 			return ret;
 		}

@@ -4,6 +4,7 @@ using System.Text;
 using jp.co.belnoria.ios.master;
 using Util;
 using System.IO;
+using System.Web;
 
 namespace jp.co.belnoria.impl.ios.view.tag
 {
@@ -71,7 +72,7 @@ namespace jp.co.belnoria.impl.ios.view.tag
 				buffer.AppendFormat("<input type=\"button\" value=\"復元\" onclick=\"restore('{0}')\">", path);
 				buffer.Append("</td>");
 				buffer.AppendFormat("<td class=\"t_line01 no_img\">{0}</td>", info.Backuped.ToString("F"));
-				buffer.AppendFormat("<td class=\"t_line01 no_img\">{0}</td>", info.ProjectName);
+				buffer.AppendFormat("<td class=\"t_line01 no_img\">{0}</td>", HttpUtility.HtmlEncode(info.ProjectName));
 				buffer.Append("<td class=\"t_line02 no_img\">");
 				buffer.AppendFormat("<input type=\"button\" value=\"削除\" onclick=\"del('{0}')\">", path);
 				buffer.Append("</td>");
