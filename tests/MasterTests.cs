@@ -28,7 +28,7 @@ namespace devTANC.Tests
             {
                 Assert.Contains("デバイス情報が1台も取得されていません", program.Get("html/master"));
                 Assert.Contains("alert('マスター設定デバイスが登録されていません", program.Get("html/devicelist"));
-                program.AddDevice("device1.xml");
+                program.AddDevice("device1.xml", d => d.Replace("<WiFi>", "<WiFi><Network><Security>WEP</Security></Network>"));
                 program.AddDevice("device2.xml");
                 string form = program.Get("html/masteredit?SelectedDevice=0a1b2c3d0001&ExistMaster=false");
                 Assert.Contains("name=\"WiFi/Network_2/Security_sibling\"", form);
@@ -91,11 +91,18 @@ namespace devTANC.Tests
                 string test = files.Single(f => f != alpha);
                 program.Post("MasterBackupRestore", "name=" + Path.GetFileName(alpha));
                 Assert.Contains("<td>alpha</td>", program.Get("html/master"));
+                program.Post("MasterBackupRestore", "name=backup%2F" + Path.GetFileName(test));
+                Assert.Contains("<td>alpha</td>", program.Get("html/master"));
 
                 program.Post("MasterBackupDelete", "name=" + Path.GetFileName(test));
                 Assert.False(File.Exists(test));
                 File.Copy(alpha, program.Path(@"conf\backup\renamed.xml"));
                 Assert.Equal(1, Backups(program));
+
+                program.Post("MasterBackup", "name=%3Cb%3E");
+                Assert.Contains("<td class=\"t_line01 no_img\">&lt;b&gt;</td>", program.Get("html/masterlist"));
+                program.Post("MasterBackupRestore", "name=" + Path.GetFileName(Directory.GetFiles(program.Path(@"conf\backup")).Single(f => f != alpha && !f.EndsWith("renamed.xml"))));
+                Assert.Contains("<td>&lt;b&gt;</td>", program.Get("html/master"));
             }
         }
     }

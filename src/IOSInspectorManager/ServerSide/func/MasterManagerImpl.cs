@@ -67,8 +67,6 @@ namespace jp.co.belnoria.impl.ios.master {
             if (!IsBackupFile(src))
                 return false;
 
-            _master.Delete();
-            
             if (DefaultMasterInfo.restore(src)) {
                 _master = new DefaultMasterInfo();
                 return true;

@@ -174,11 +174,16 @@ namespace jp.co.belnoria.impl.ios.master
 			}
 
             XmlDocument defXml = new XmlDocument();
-            defXml.Load("conf\\default.xml");
+            defXml.Load(Path.Combine(Application.GetProgramDirectory(), confPath, "default.xml"));
             XPathNavigator defNavi = defXml.CreateNavigator();
 
             XmlDocument deviceXml = new XmlDocument();
-            deviceXml.Load(devicestream);
+            try {
+                deviceXml.Load(devicestream);
+            }
+            finally {
+                devicestream.Close();
+            }
             XPathNavigator deviceNavi = deviceXml.CreateNavigator();
 
 			//マスターのデフォルトを調整してみる
@@ -285,7 +290,6 @@ namespace jp.co.belnoria.impl.ios.master
 				writer.Close();
 			}
 
-			devicestream.Close();
             deviceXml.Save(MasterPath);
 		}
 
@@ -430,7 +434,7 @@ namespace jp.co.belnoria.impl.ios.master
 						String[] subpair = pair[1].Split('=');
 						do{
                         	if (!string.IsNullOrEmpty(subpair[0])) {
-                            	navi.MoveToChild(subpair[0], "");
+                            	if (!navi.MoveToChild(subpair[0], "")) continue;
 								try {
                             	if (navi.Value == subpair[1])
                             	{

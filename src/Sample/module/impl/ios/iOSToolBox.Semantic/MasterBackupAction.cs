@@ -11,7 +11,7 @@ namespace jp.co.belnoria.impl.ios {
 		void HttpAction.Proceed(RequestParser request, System.Security.Principal.IPrincipal user, System.Net.HttpListenerResponse response) {
 
 			string projectName = "";
-			projectName = request.Parameter.First(n => n.Key == "name").Value;
+			projectName = request.Parameter.FirstOrDefault(n => n.Key == "name").Value;
 			if (string.IsNullOrEmpty(projectName)) {
 				return;
 			}
