@@ -89,10 +89,10 @@ namespace devTANC.Tests
         [InlineData("TripleClickCheck", "<Item>1</Item>", "<Item>1</Item><Item>2</Item>", "false")]
         [InlineData("ContainerPosition", "<E><N rule='FullMatch'>x</N></E><E><N rule='FrontMatch' compare='ab'>abc</N></E><E><N rule='FullMatch'>y</N></E>",
             "<E><N>x</N></E><E><N>zz</N></E>", "true false false")]
-        [InlineData("MatchWithSibling", "<E><T>mail</T><S rule='FullMatch' sibling='T'>s1</S></E><E><T>web</T><S rule='FullMatch' sibling='T'>s2</S></E>",
-            "<E><T>mail</T><S>s1</S></E><E><T>web</T><S>s9</S></E>", "true short")]
-        [InlineData("MatchWithSibling2", "<E><T>mail</T><S rule='FullMatch' sibling='T'>s1</S></E><E><T>web</T><S rule='RearMatch' compare='2' sibling='T'>s2</S></E>",
-            "<E><T>mail</T><S>s1</S></E><E><T>web</T><S>s9</S></E>", "true false")]
+        [InlineData("MatchWithSibling", "<E><T>bob's</T><S rule='FullMatch' sibling='T'>s1</S></E><E><T>web</T><S rule='FullMatch' sibling='T'>s2</S></E>",
+            "<E><T>bob's</T><S>s1</S></E><E><T>web</T><S>s9</S></E>", "true short")]
+        [InlineData("MatchWithSibling2", "<E><T>bob's</T><S rule='FullMatch' sibling='T'>s1</S></E><E><T>web</T><S rule='RearMatch' compare='2' sibling='T'>s2</S></E>",
+            "<E><T>bob's</T><S>s1</S></E><E><T>web</T><S>s9</S></E>", "true false")]
         public void Diff_MarksTheContainerThatTheMasterNamesTheMethodFor(string method, string master, string device, string marks)
         {
             File.WriteAllText(_program.Path(@"conf\master.xml"), string.Format(

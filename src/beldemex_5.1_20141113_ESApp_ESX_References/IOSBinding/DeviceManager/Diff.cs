@@ -330,7 +330,8 @@ namespace jp.co.belnoria.ios.diff
 				{
 					if(!retData.Contains(masterNavigatorChild.Name)){
 						XElement missNode = new XElement(masterNavigatorChild.Name,"");
-						missNode.SetAttributeValue("master",masterNavigatorChild.Value);
+						string rule = masterNavigatorChild.GetAttribute("rule","");
+						missNode.SetAttributeValue("master",rule.StartsWith("Front") || rule.StartsWith("Rear") ? masterNavigatorChild.GetAttribute("compare","") : masterNavigatorChild.Value);
 						missNode.SetAttributeValue("match",false);
 						xelem.Add(missNode);
 					}
@@ -698,7 +699,7 @@ namespace jp.co.belnoria.ios.diff
 
 						if(matching == false)
 						{
-							string val = condition.Find(n => n.Item1 == Item1Name).Item2;
+							string val = condition.Find(n => n.Item1 == Item1Name)?.Item2;
 								XElement  childelem = new XElement(Item1Name, val);
 								childelem.SetAttributeValue("master",val);
 								elem.Add(childelem);
@@ -726,15 +727,15 @@ namespace jp.co.belnoria.ios.diff
 
 				if(rule.StartsWith("Front") ){
 					// starts-with
-					content.AppendFormat("starts-with({0}, '{1}')",item.Item1,item.Item2);
+					content.AppendFormat("starts-with({0}, {1})",item.Item1,Literal(item.Item2));
 				}
 				else if(rule.StartsWith("Rear")){
 					// ends-with
-					content.AppendFormat("'{1}' = substring({0}, string-length({0})- string-length('{1}') +1)",item.Item1,item.Item2);
+					content.AppendFormat("{1} = substring({0}, string-length({0})- string-length({1}) +1)",item.Item1,Literal(item.Item2));
 				}
 				else{
 					// 追加
-					content.AppendFormat("{0} = '{1}'",  item.Item1,item.Item2);
+					content.AppendFormat("{0} = {1}",  item.Item1,Literal(item.Item2));
 				}
 			}
 			return content.ToString();
@@ -752,10 +753,17 @@ namespace jp.co.belnoria.ios.diff
 					if( i++ > 0){
 						content.Append(" and ");
 					}
-					content.AppendFormat("{0} = '{1}'",  item.Item1,item.Item2);
+					content.AppendFormat("{0} = {1}",  item.Item1,Literal(item.Item2));
 				}
 			}
-			return content.ToString();
+			return content.Length > 0 ? content.ToString() : "false()";
+		}
+
+		// XPath の文字列リテラル(' を含む値は concat で組み立てる)
+		private static string Literal(string value)
+		{
+			if(!value.Contains("'")) return "'" + value + "'";
+			return "concat('" + value.Replace("'", "', \"'\", '") + "')";
 		}
 
 		private static void SetAttribute(XPathNavigator navi,string name,string value)
