@@ -12,7 +12,7 @@ namespace jp.co.belnoria.impl.ios.action
     [Module(Name = "LaunchiOSInspector")]
     public class LaunchiOSInspector : HttpAction
     {
-        private string exeName = "iOSInspector64.exe";
+        private static string exeName = "iOSInspector64.exe";
         private static Process _p;
         private static ReaderWriterLockSlim locker = new ReaderWriterLockSlim();
 
@@ -47,14 +47,26 @@ namespace jp.co.belnoria.impl.ios.action
                     exeName = "iOSInspector.exe";
                 }
 
-            _p = Process.Start(new ProcessStartInfo()
+            try
             {
-                FileName = exeName,
-                WorkingDirectory = programFolder,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardInput = true
-            });
+                locker.EnterWriteLock();
+                if (_p != null && _p.HasExited == false)
+                {
+                    return;
+                }
+                _p = Process.Start(new ProcessStartInfo()
+                {
+                    FileName = exeName,
+                    WorkingDirectory = programFolder,
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    RedirectStandardInput = true
+                });
+            }
+            finally
+            {
+                locker.ExitWriteLock();
+            }
 
         }
 
@@ -65,10 +77,12 @@ namespace jp.co.belnoria.impl.ios.action
             k.CreateNoWindow = true;
             k.UseShellExecute = false;
             k.Arguments = string.Format("/IM {0} /T /F" , exeName);
-            var kill = Process.Start(k);
-            k.Arguments = "/IM AppleMobileBackup.exe /T /F";
-            Process.Start(k);
-            kill.WaitForExit(10000);
+            using (var kill = Process.Start(k))
+            {
+                k.Arguments = "/IM AppleMobileBackup.exe /T /F";
+                Process.Start(k).Dispose();
+                kill.WaitForExit(10000);
+            }
 
         }
     }

@@ -32,8 +32,16 @@ namespace jp.co.belnoria.ios.device
         {
             FileInfo f = new FileInfo(e.FullPath);
             string uuid = f.Name.Replace(f.Extension, "");
-            changedDevices.Add(uuid);
-            changed = true;
+            try
+            {
+                locker.EnterWriteLock();
+                changedDevices.Add(uuid);
+                changed = true;
+            }
+            finally
+            {
+                locker.ExitWriteLock();
+            }
         }
 
         #endregion 
