@@ -112,9 +112,10 @@ namespace jp.co.belnoria.ios.device {
             }
         }
         void IDeviceInfo.Check() {
-            Stream st = ((IDeviceInfo)this).OpenStream();
-            MemoryStream msst = DiffManager.test(st);
-            st.Close();
+            MemoryStream msst;
+            using (Stream st = ((IDeviceInfo)this).OpenStream()) {
+                msst = DiffManager.test(st);
+            }
             msst.Position = 0;
 
             // この情報からマッチング数を取得

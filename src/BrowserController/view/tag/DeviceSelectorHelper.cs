@@ -40,8 +40,11 @@ namespace jp.co.belnoria.impl.ios.view.tag
             Dictionary<string, object> dparams = null;
             foreach( var device in m.List().OrderBy( n => n.Registered ) )
             {
-                var outputText = Util.XML.XslTransformToString( device.OpenStream(), transformerFormat, dparams );
-                buf.Append( outputText );
+                using( var stream = device.OpenStream() )
+                {
+                    var outputText = Util.XML.XslTransformToString( stream, transformerFormat, dparams );
+                    buf.Append( outputText );
+                }
             }
             return buf.ToString();
         }

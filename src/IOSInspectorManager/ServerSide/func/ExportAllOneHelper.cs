@@ -86,10 +86,10 @@ namespace jp.co.belnoria.impl.ios {
                 // 対象のデバイス情報に対し、各々のカウンタごとのXPath式を実行し、カウンタ部分だけ取得する
                 // 各スレッドにおける最大値のdictionaryができあがる
                 foreach (var pair in CounterXpaths) {
-                    Stream st = dev.OpenStream();
-                    int i = (int)(double)Util.XML.XPathEvalute(st, pair.Value);
-                    localCounter[pair.Key] = i;
-                    st.Close();
+                    using (Stream st = dev.OpenStream()) {
+                        int i = (int)(double)Util.XML.XPathEvalute(st, pair.Value);
+                        localCounter[pair.Key] = i;
+                    }
                 }
 
 
@@ -116,8 +116,10 @@ namespace jp.co.belnoria.impl.ios {
 
             // マスター部分にあるカウンタデータを格納する
             foreach (var pair in CounterXpaths) {
-                var st = master.OpenStream();
-                int i = (int)(double)Util.XML.XPathEvalute(st, pair.Value);
+                int i;
+                using (var st = master.OpenStream()) {
+                    i = (int)(double)Util.XML.XPathEvalute(st, pair.Value);
+                }
 
                 int mn;
                 // ローカルの最大カウント数を格納したdictionaryでもうすでにキー値があった場合
@@ -129,8 +131,6 @@ namespace jp.co.belnoria.impl.ios {
                 } else {
                     arrayCounter[pair.Key] = i;
                 }
-
-                st.Close();
             }
 
             #endregion カウンター
@@ -195,9 +195,10 @@ namespace jp.co.belnoria.impl.ios {
             // .NET4からは並列処理ができる
             Parallel.ForEach(dm.List(), dev =>
             {
-                Stream st = dev.OpenStream();
-
-                MemoryStream msst = DiffManager.test(st);
+                MemoryStream msst;
+                using (Stream st = dev.OpenStream()) {
+                    msst = DiffManager.test(st);
+                }
                 msst.Position = 0;
                 Dictionary<string, object> param = new Dictionary<string, object>();
                 param.Add("outputdate", dt.ToString("F"));
@@ -219,7 +220,6 @@ namespace jp.co.belnoria.impl.ios {
                 }
 
 
-                st.Close();
                 msst.Close();
 
             });

@@ -39,8 +39,11 @@ namespace jp.co.belnoria.impl.ios
             string uuid = request.GetParameter("SelectedDevice");
             
             IDeviceInfo device = dm.Get(uuid);
-            Stream stm = device.OpenStream();
-            MemoryStream difffile = DiffManager.test(stm);
+            MemoryStream difffile;
+            using (Stream stm = device.OpenStream())
+            {
+                difffile = DiffManager.test(stm);
+            }
             difffile.Position = 0;
             Dictionary<string, object> param = new Dictionary<string, object>();
             param.Add("outputdate", now.ToString("F"));
@@ -51,7 +54,6 @@ namespace jp.co.belnoria.impl.ios
             param.Add("count", device.UnMatchCount);
             string xml = XML.XslTransformToString(difffile, @".\xslt\deviceCSV.xslt", param);
             
-            stm.Close();
             difffile.Close();
 
             string fileName = path + @"\" + device.Name + timestamp + ".csv";

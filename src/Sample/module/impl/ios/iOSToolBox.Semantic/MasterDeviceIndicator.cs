@@ -34,11 +34,12 @@ namespace jp.co.belnoria.impl.ios.view.tag {
 				stream = info.OpenStream();
 			}
 
-			string ret = XML.XslTransformToString(stream,
+			string ret;
+			using(stream) {
+				ret = XML.XslTransformToString(stream,
 												@".\xslt\MasterDeviceIndicator.xslt",
 												null);
-
-			stream.Close();
+			}
 
 			return ret;
 
