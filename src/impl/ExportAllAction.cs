@@ -82,7 +82,7 @@ namespace jp.co.belnoria.impl.ios
             Parallel.ForEach( m.List(), delegate( IDeviceInfo dev ) 
             {
                 using( Stream dstream = dev.OpenStream() )
-                using( var estream = DiffManager.test( dstream ) )
+                using( var estream = DiffManager.Compare( dstream ) )
                 {
                     estream.Position = 0;
 

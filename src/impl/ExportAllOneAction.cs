@@ -197,7 +197,7 @@ namespace jp.co.belnoria.impl.ios {
             {
                 MemoryStream msst;
                 using (Stream st = dev.OpenStream()) {
-                    msst = DiffManager.test(st);
+                    msst = DiffManager.Compare(st);
                 }
                 msst.Position = 0;
                 Dictionary<string, object> param = new Dictionary<string, object>();

@@ -42,7 +42,7 @@ namespace jp.co.belnoria.impl.ios
             MemoryStream difffile;
             using (Stream stm = device.OpenStream())
             {
-                difffile = DiffManager.test(stm);
+                difffile = DiffManager.Compare(stm);
             }
             difffile.Position = 0;
             Dictionary<string, object> param = new Dictionary<string, object>();

@@ -207,7 +207,7 @@ namespace jp.co.belnoria.impl.ios.master
 
 
 
-                bool hasValue = NewMethod(defNavi, key, false);
+                bool hasValue = MoveToKey(defNavi, key, false);
 
                 if (keys2[key].ContainsKey("create"))
                 {
@@ -217,7 +217,7 @@ namespace jp.co.belnoria.impl.ios.master
                     deviceNavi.MoveToChild("Root", "");
                 }
 
-				if(NewMethod(deviceNavi, key,false))
+				if(MoveToKey(deviceNavi, key,false))
 				{
 					//属性_ruleは何でもある
 					//未入力項目を完全一致にしたらこれは死ねる。
@@ -400,7 +400,7 @@ namespace jp.co.belnoria.impl.ios.master
 
 		//キー検索して、該当する要素へ移動する
 		//デフォルトをとりたい場合はboolキー
-		static bool NewMethod(XPathNavigator navi, string key,bool getdefault)
+		static bool MoveToKey(XPathNavigator navi, string key,bool getdefault)
 		{
 			//存在判定機
 			bool HasData = true;

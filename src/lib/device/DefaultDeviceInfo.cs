@@ -114,7 +114,7 @@ namespace jp.co.belnoria.ios.device {
         void IDeviceInfo.Check() {
             MemoryStream msst;
             using (Stream st = ((IDeviceInfo)this).OpenStream()) {
-                msst = DiffManager.test(st);
+                msst = DiffManager.Compare(st);
             }
             msst.Position = 0;
 

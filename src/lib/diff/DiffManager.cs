@@ -22,7 +22,7 @@ namespace jp.co.belnoria.ios.diff
                 return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
         }
-        public static MemoryStream test(Stream xmlfile)
+        public static MemoryStream Compare(Stream xmlfile)
         {
 
             MemoryStream ms = new MemoryStream();

@@ -58,7 +58,7 @@ namespace jp.co.belnoria.impl.ios.view.tag {
             MemoryStream msst;
             using (Stream st = info.OpenStream()) {
                 
-                msst = DiffManager.test(st);
+                msst = DiffManager.Compare(st);
                 msst.Position = 0;
                 StreamReader rdr = new StreamReader(msst);
                 html = rdr.ReadToEnd();
