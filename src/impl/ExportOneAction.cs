@@ -52,12 +52,12 @@ namespace jp.co.belnoria.impl.ios
             param.Add("modified", master.Modified.ToString("F"));
             param.Add("created", device.Registered.ToString("F"));
             param.Add("count", device.UnMatchCount);
-            string xml = XML.XslTransformToString(difffile, @".\xslt\deviceCSV.xslt", param);
+            string csv = XML.XslTransformToString(difffile, @".\xslt\deviceCSV.xslt", param);
             
             difffile.Close();
 
             string fileName = path + @"\" + device.Name + timestamp + ".csv";
-            File.WriteAllText(fileName, xml, Encoding.UTF8);
+            File.WriteAllText(fileName, csv, Encoding.UTF8);
             this._path = fileName;
             response.ContentEncoding = UTF8Encoding.UTF8;
             string responseString = device.Name + timestamp + ".csv";

@@ -143,7 +143,7 @@ namespace jp.co.belnoria.impl.ios.master
 			return null;
 		}
 
-		public void save(Dictionary<string, string> keys, Dictionary<string, Dictionary<string, string>> keys2)
+		public void save(Dictionary<string, string> keys, Dictionary<string, Dictionary<string, string>> columns)
 		{
 			_modified = DateTime.Now;
 			_exists = true;
@@ -158,9 +158,9 @@ namespace jp.co.belnoria.impl.ios.master
 			{
 				MasterManagerFactory masterfactory
 					= MasterManagerFactory.newFactory(null);
-				IMasterManager mastertmanager = masterfactory.newManager();
+				IMasterManager mastermanager = masterfactory.newManager();
 
-				devicestream = mastertmanager.Current.OpenStream();
+				devicestream = mastermanager.Current.OpenStream();
 			}
 			else
 			{
@@ -198,7 +198,7 @@ namespace jp.co.belnoria.impl.ios.master
 
 			//項目が多くてわからなくなりそうだから、ジャンプしたら起点に戻ります
 			//見やすさ大事。
-			foreach(string key in keys2.Keys)
+			foreach(string key in columns.Keys)
 			{
                 deviceNavi.MoveToRoot();
                 deviceNavi.MoveToChild("Root", "");
@@ -209,7 +209,7 @@ namespace jp.co.belnoria.impl.ios.master
 
                 bool hasValue = MoveToKey(defNavi, key, false);
 
-                if (keys2[key].ContainsKey("create"))
+                if (columns[key].ContainsKey("create"))
                 {
                     string v = hasValue ? defNavi.Value : "";
                     Create(deviceNavi, key, v);
@@ -222,35 +222,35 @@ namespace jp.co.belnoria.impl.ios.master
 					//属性_ruleは何でもある
 					//未入力項目を完全一致にしたらこれは死ねる。
 					string rule, defvalue;
-					if (keys2[key].TryGetValue("full", out rule))
+					if (columns[key].TryGetValue("full", out rule))
                     {
                         SetAttribute(deviceNavi, "rule", rule);
                         defvalue = hasValue ? defNavi.Value : "";
                         SetAttribute(deviceNavi, "default", defvalue);
                     }
-					else if (keys2[key].ContainsKey("part"))
+					else if (columns[key].ContainsKey("part"))
 					{
-				        if (keys2[key].TryGetValue("match", out rule))
+				        if (columns[key].TryGetValue("match", out rule))
 				        {
 				            SetAttribute(deviceNavi, "rule", rule);
 				        }
-				        if(keys2[key].TryGetValue("text", out rule))
+				        if(columns[key].TryGetValue("text", out rule))
 				        {
 				            SetAttribute(deviceNavi, "compare", rule);
 				        }
 					}
 
-                    if (keys2[key].TryGetValue("option", out rule)) {
+                    if (columns[key].TryGetValue("option", out rule)) {
                         string[] opts = rule.Split(',');
                         foreach (string op in opts) {
                             string opt;
-                            if (keys2[key].TryGetValue(op, out opt)) {
+                            if (columns[key].TryGetValue(op, out opt)) {
                                 SetAttribute(deviceNavi, op, opt);
                             }
                         }
                     }
 
-					if(keys2[key].TryGetValue("dupe",out rule))
+					if(columns[key].TryGetValue("dupe",out rule))
 					{
 					    SetAttribute(deviceNavi, "unique", rule);
 					}
@@ -476,8 +476,8 @@ namespace jp.co.belnoria.impl.ios.master
 				string confdir = Path.Combine(programPath, confPath, "backup");
 				if (!Directory.Exists(confdir)) Directory.CreateDirectory(confdir);
 
-				string subdir = Path.Combine(confdir, tmppath + ".tmp");
-				File.Copy(MasterPath, subdir);
+				string tmpfile = Path.Combine(confdir, tmppath + ".tmp");
+				File.Copy(MasterPath, tmpfile);
 
 				string subpath = Path.Combine("backup", tmppath + ".tmp");
 
@@ -488,22 +488,22 @@ namespace jp.co.belnoria.impl.ios.master
 					Stream str = sub.OpenStream();
 					XmlDocument xml = new XmlDocument();
 					xml.Load(str);
-					XPathNavigator xpath = xml.CreateNavigator();
-					xpath.MoveToRoot();
-					xpath.MoveToChild("Root", "");
-					xpath.MoveToChild("MasterInfo", "");
+					XPathNavigator navi = xml.CreateNavigator();
+					navi.MoveToRoot();
+					navi.MoveToChild("Root", "");
+					navi.MoveToChild("MasterInfo", "");
 
 					//バックアップ用設定
-					SetValue(xpath, "ProjectName", projectName);
-					SetValue(xpath, "BackupDate", DateTime.Now.ToString());
+					SetValue(navi, "ProjectName", projectName);
+					SetValue(navi, "BackupDate", DateTime.Now.ToString());
 
 					str.Close();
-					xml.Save(subdir);
+					xml.Save(tmpfile);
 
 					// テンポラリファイルのハッシュ値をファイル名としてリネーム
-					string hash = DeviceIO.FileHash(subdir);
-					string backupdir = Path.Combine(programPath, confPath, "backup", hash + ".xml");
-					File.Move(subdir, backupdir);
+					string hash = DeviceIO.FileHash(tmpfile);
+					string backupfile = Path.Combine(programPath, confPath, "backup", hash + ".xml");
+					File.Move(tmpfile, backupfile);
 
 					return true;
 				}

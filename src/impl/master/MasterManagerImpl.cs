@@ -28,9 +28,9 @@ namespace jp.co.belnoria.impl.ios.master {
             get { return _master; }
         }
 
-        public void save(Dictionary<string, string> keys, Dictionary<string, Dictionary<string, string>> keys2) {
+        public void save(Dictionary<string, string> keys, Dictionary<string, Dictionary<string, string>> columns) {
 
-            ((DefaultMasterInfo)_master).save(keys, keys2);
+            ((DefaultMasterInfo)_master).save(keys, columns);
 
         }
         bool IMasterManager.Delete() {

@@ -395,18 +395,17 @@ namespace jp.co.belnoria.ios.diff
 				XPathNodeIterator childMasterNvigaNodeIterator = (XPathNodeIterator)masterNvigator.Evaluate("*[@rule and @sibling]");
 				foreach( XPathNavigator Nvigator in childMasterNvigaNodeIterator)
 				{
-					string eleValue = Nvigator.GetAttribute("sibling","");
+					string eleSibling = Nvigator.GetAttribute("sibling","");
 					string eleRule = Nvigator.GetAttribute("rule","");
 					if(eleRule.StartsWith("Full"))
 					{
-						elements.Add(Tuple.Create(Nvigator.Name, Nvigator.Value, eleValue, eleRule));
+						elements.Add(Tuple.Create(Nvigator.Name, Nvigator.Value, eleSibling, eleRule));
 					}else{
 						string eleCompare = Nvigator.GetAttribute("compare","");
-						elements.Add(Tuple.Create(Nvigator.Name, eleCompare, eleValue, eleRule));	
+						elements.Add(Tuple.Create(Nvigator.Name, eleCompare, eleSibling, eleRule));	
 					}
 
-					string tagEle =  string.Format("{0}",eleValue);
-					foreach( XPathNavigator tagNavi in (XPathNodeIterator)masterNvigator.Evaluate(tagEle))
+					foreach( XPathNavigator tagNavi in (XPathNodeIterator)masterNvigator.Evaluate(eleSibling))
 					{
 						Tuple<string,string,string,string> newTag = Tuple.Create(tagNavi.Name, tagNavi.Value, "", "");
 						if(!elements.Contains(newTag,new MasterComparer()))
@@ -547,18 +546,17 @@ namespace jp.co.belnoria.ios.diff
 				XPathNodeIterator childMasterNvigaNodeIterator = (XPathNodeIterator)masterNvigator.Evaluate("*[@rule and @sibling]");
 				foreach( XPathNavigator Nvigator in childMasterNvigaNodeIterator)
 				{
-					string eleValue = Nvigator.GetAttribute("sibling","");
+					string eleSibling = Nvigator.GetAttribute("sibling","");
 					string eleRule = Nvigator.GetAttribute("rule","");
 					if(eleRule.StartsWith("Full"))
 					{
-						elements.Add(Tuple.Create(Nvigator.Name, Nvigator.Value, eleValue, eleRule));
+						elements.Add(Tuple.Create(Nvigator.Name, Nvigator.Value, eleSibling, eleRule));
 					}else{
 						string eleCompare = Nvigator.GetAttribute("compare","");
-						elements.Add(Tuple.Create(Nvigator.Name, eleCompare, eleValue, eleRule));	
+						elements.Add(Tuple.Create(Nvigator.Name, eleCompare, eleSibling, eleRule));	
 					}
 					
-					string tagEle =  string.Format("{0}",eleValue);
-					foreach( XPathNavigator tagNavi in (XPathNodeIterator)masterNvigator.Evaluate(tagEle))
+					foreach( XPathNavigator tagNavi in (XPathNodeIterator)masterNvigator.Evaluate(eleSibling))
 					{
 						Tuple<string,string,string,string> newTag = Tuple.Create(tagNavi.Name, tagNavi.Value, "", "");
 						if(!elements.Contains(newTag,new MasterComparer()))
@@ -678,7 +676,7 @@ namespace jp.co.belnoria.ios.diff
 					{
 						XElement elem = new XElement(parentName,null);
 						elem.SetAttributeValue("order","false");
-						string Item1Name = "";
+						string siblingName = "";
 						bool matching = false;
 						foreach(Tuple<string,string,string,string> item in condition)
 						{
@@ -688,9 +686,9 @@ namespace jp.co.belnoria.ios.diff
 								childelem.SetAttributeValue("match","short");
 								elem.Add(childelem);
 								
-								Item1Name = item.Item3;
+								siblingName = item.Item3;
 
-								if(Item1Name == item.Item1)
+								if(siblingName == item.Item1)
 								{
 									matching = true;
 								}
@@ -699,8 +697,8 @@ namespace jp.co.belnoria.ios.diff
 
 						if(matching == false)
 						{
-							string val = condition.Find(n => n.Item1 == Item1Name)?.Item2;
-								XElement  childelem = new XElement(Item1Name, val);
+							string val = condition.Find(n => n.Item1 == siblingName)?.Item2;
+								XElement  childelem = new XElement(siblingName, val);
 								childelem.SetAttributeValue("master",val);
 								elem.Add(childelem);
 						}
@@ -713,11 +711,11 @@ namespace jp.co.belnoria.ios.diff
 			return main.Select("./*");
 		}
 
-		private static string MakeXPathCondition(List<Tuple<string,string,string,string>> m1)
+		private static string MakeXPathCondition(List<Tuple<string,string,string,string>> condition)
 		{
 			int i=0;
 			StringBuilder content = new StringBuilder();
-			foreach(Tuple<string,string,string,string> item in m1)
+			foreach(Tuple<string,string,string,string> item in condition)
 			{
 				if( i++ > 0){
 					content.Append(" and ");
@@ -741,11 +739,11 @@ namespace jp.co.belnoria.ios.diff
 			return content.ToString();
 		}
 
-		private static string MakeXPathCondition2(List<Tuple<string,string,string,string>> m1)
+		private static string MakeXPathCondition2(List<Tuple<string,string,string,string>> condition)
 		{
 			int i=0;
 			StringBuilder content = new StringBuilder();
-			foreach(Tuple<string,string,string,string> item in m1)
+			foreach(Tuple<string,string,string,string> item in condition)
 			{
 				//シブリングがないときだけ
 				string sibling = item.Item3;

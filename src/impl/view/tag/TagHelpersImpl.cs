@@ -48,12 +48,12 @@ namespace jp.co.belnoria.impl.ios.view.tag {
             string html = ""; 
             var request = (RequestParser)obj;
             // 画面間のプロパティ引継ぎ
-            string description = request.GetParameter("SelectedDevice");
+            string uuid = request.GetParameter("SelectedDevice");
 
             DeviceManagerFactory fact = DeviceManagerFactory.newFactory(null);
             IDeviceManager dm = fact.newManager();
             dm.UpdateAll(false);
-            var info = dm.Get(description);
+            var info = dm.Get(uuid);
 
             MemoryStream msst;
             using (Stream st = info.OpenStream()) {
