@@ -34,7 +34,7 @@ namespace jp.co.belnoria.impl.ios
 
             using (var ms = new MemoryStream())
             {
-                byte[] encodedStrings = Encoding.UTF8.GetBytes(status.ToString());
+                byte[] encodedStrings = Encoding.UTF8.GetBytes(status);
                 ms.Write(encodedStrings, 0, encodedStrings.Length);
 
                 ms.Position = 0;

@@ -11,8 +11,7 @@ namespace jp.co.belnoria.impl.ios
     {
 		Uri IStartPage.StartPage( int port )
 		{
-            var tmpstr = string.Format( "http://localhost:{0}/Default/html/home", port );
-			return new Uri( tmpstr );
+			return new Uri( string.Format( "http://localhost:{0}/Default/html/home", port ) );
 		}
     }
 }

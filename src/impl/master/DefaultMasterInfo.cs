@@ -57,10 +57,10 @@ namespace jp.co.belnoria.impl.ios.master
                     navi.MoveToChild("MasterInfo", "");
 
                     navi.MoveToChild("Name","");
-                    _name = navi.Value as string;
+                    _name = navi.Value;
 
                     navi.MoveToNext("UUID", "");
-                    _uuid = navi.Value as string;
+                    _uuid = navi.Value;
 
                     navi.MoveToNext("Created", "");
                     string created = navi.Value;

@@ -207,7 +207,7 @@ namespace jp.co.belnoria.ios.device
 
         IEnumerable<IDeviceInfo> IDeviceManager.List()
         {
-            return (IEnumerable<IDeviceInfo>)_deviceList.List;
+            return _deviceList.List;
         }
 
         int IDeviceManager.CountDevice()

@@ -45,9 +45,7 @@ namespace jp.co.belnoria.impl.ios.view.tag
                 {
                     if( lastupdated == m.LastUpdate && lastcollation == m.LastCollation && checklist == cm.Date )
                     {
-                        string returnstr = File.ReadAllText( cachefile );
-                
-                        return returnstr;
+                        return File.ReadAllText( cachefile );
                     }
                 }
             }
